@@ -67,7 +67,8 @@ namespace Deployment.Tests
             manager.Refresh();
             Installation.WaitFor(() => { lock (events) return updates == 3; });
 
-            // One task runs at a time: each one connects after the one before it failed.
+            // One task runs at a time: each one connects after the one before it failed at the
+            // registry step (there is no remote registry here).
             string[] steps;
             lock (events)
             {
@@ -75,6 +76,8 @@ namespace Deployment.Tests
                     .Select(e => e.Type + " " + e.ComputerName).ToArray();
             }
             Assert.Equal(new[] { "PROGRESS pc1", "FAILED pc1", "PROGRESS pc2", "FAILED pc2", "PROGRESS pc3", "FAILED pc3" }, steps);
+            Assert.All(events.Where(e => e.Type == DeploymentHistory.StatusType.FAILED),
+                e => Assert.Equal("Failed to open registry connection", e.Message));
             Assert.False(Installation.Record("pc3").PendingDeployment);
         }
 

@@ -11,7 +11,8 @@ namespace Deployment.Tests
 {
     /// <summary>
     /// An installation of the tests' own: CRMI.ini beside Deployment.exe, a new working folder
-    /// holding Data\ (the paths in CRMI.ini are relative), and a registry folder of its own.
+    /// holding Data\, Agent\ and Windows\Temp (the paths in CRMI.ini are relative), and a registry
+    /// folder of its own.
     /// </summary>
     static class Installation
     {
@@ -31,11 +32,11 @@ namespace Deployment.Tests
         /// <summary>
         /// A record of Computers.xml whose id is "id-" and its name.
         /// </summary>
-        public static string Computer(string name, bool pending, double schedule)
+        public static string Computer(string name, bool pending, double schedule, int deploymentType = 0)
         {
             return string.Format("<Computer ComputerGuid=\"id-{0}\" ComputerName=\"{0}\" PolicyGuid=\"policy\" " +
-                "PendingDeployment=\"{1}\" ScheduleDeployment=\"{2}\" DeploymentType=\"0\" ExtraData=\"\" />",
-                name, pending, schedule.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                "PendingDeployment=\"{1}\" ScheduleDeployment=\"{2}\" DeploymentType=\"{3}\" ExtraData=\"\" />",
+                name, pending, schedule.ToString(System.Globalization.CultureInfo.InvariantCulture), deploymentType);
         }
 
         public static double Due
@@ -54,6 +55,12 @@ namespace Deployment.Tests
             File.WriteAllText(Path.Combine("Data", "Policies", "policy.xml"), "<Policy><LogonCredentials inherit=\"1\" /></Policy>");
             File.WriteAllText(Path.Combine("Data", "CustomMessages.xml"),
                 "<CustomMessages><RebootMessage show=\"1\">Restarting</RebootMessage></CustomMessages>");
+            Directory.CreateDirectory(Path.Combine("Windows", "Temp"));
+            Directory.CreateDirectory("Agent");
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Agent")))
+            {
+                File.Copy(file, Path.Combine("Agent", Path.GetFileName(file)));
+            }
         }
 
         public static ESECCrmi.Computer Record(string name)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using Deployment.NetUtils;
 using Microsoft.Win32;
@@ -21,7 +22,7 @@ namespace Deployment.Tests
             registry.ConnectRegistry("localhost");
         }
 
-        static void Set(string key, string name, object value)
+        internal static void Set(string key, string name, object value)
         {
             using (RegistryKey subKey = Registry.LocalMachine.CreateSubKey(key))
             {
@@ -29,7 +30,7 @@ namespace Deployment.Tests
             }
         }
 
-        static object Get(string key, string name)
+        internal static object Get(string key, string name)
         {
             using (RegistryKey subKey = Registry.LocalMachine.OpenSubKey(key))
             {
@@ -111,6 +112,35 @@ namespace Deployment.Tests
             Assert.True(RemoteConnection.IsLocalComputer(@"\\" + Environment.MachineName.ToLower()));
             Assert.True(RemoteConnection.IsLocalComputer(Dns.GetHostEntry(Environment.MachineName).AddressList[0].ToString()));
             Assert.False(RemoteConnection.IsLocalComputer("WKS-SALES-07"));
+        }
+    }
+
+    public class RemoteSharesTests
+    {
+        [Fact]
+        public void SharesAreEnumeratedAndAMissingOneCannotBeDeleted()
+        {
+            RemoteShares.AddShare("pc-shares", "ADMIN$", @"C:\Windows");
+            RemoteShares.AddShare("pc-shares", "Data", @"C:\Data");
+            RemoteShares.AddShare("pc-shares", "Logs", @"C:\Logs");
+            RemoteShares.DeleteShare("pc-shares", "Data");
+
+            Assert.Equal(new[] { @"ADMIN$ C:\Windows", @"Logs C:\Logs" }, RemoteShares.EnumerateShares("pc-shares")
+                .Select(share => share.shi502_netname + " " + share.shi502_path).OrderBy(share => share));
+            SharesException e = Assert.Throws<SharesException>(() => RemoteShares.DeleteShare("pc-shares", "Data"));
+            Assert.Equal(2310, e.NativeErrorCode);
+        }
+    }
+
+    public class RemoteServiceTests
+    {
+        [Fact]
+        public void AStoppedServiceOfTheSameNameIsReplaced()
+        {
+            RemoteService.InstallService("pc-services", "setup.exe /i", "Setup", "Setup");
+            RemoteService.InstallService("pc-services", "setup.exe /x", "Setup", "Setup");
+
+            Assert.True(RemoteService.WaitForService("pc-services", "Setup", 1000, null));
         }
     }
 }
