@@ -300,14 +300,21 @@ static size_t wide_length(const uint16_t *text)
     return length;
 }
 
-static uint16_t *wide_copy(const uint16_t *text, uint16_t *to)
+/* Copies text to *to and moves *to past the copy; returns the copy. */
+static uint16_t *wide_put(uint16_t **to, const uint16_t *text)
 {
-    size_t size = (wide_length(text) + 1) * sizeof(uint16_t);
-    if (to == NULL)
-        to = malloc(size);
-    memset(to, 0, size);
-    memcpy(to, text != NULL ? text : to, size - sizeof(uint16_t));
-    return to;
+    uint16_t *copy = *to;
+    size_t length = wide_length(text);
+    memcpy(copy, text, length * sizeof(uint16_t));
+    copy[length] = 0;
+    *to += length + 1;
+    return copy;
+}
+
+static uint16_t *wide_copy(const uint16_t *text)
+{
+    uint16_t *copy = malloc((wide_length(text) + 1) * sizeof(uint16_t));
+    return wide_put(&copy, text);
 }
 
 static int wide_equal(const uint16_t *a, const uint16_t *b)
@@ -337,14 +344,15 @@ static struct share **find_share(const uint16_t *server, const uint16_t *netname
 
 int NetShareEnum(const uint16_t *server, int level, void **buffer, int maximum, int *read, int *total, int *resume)
 {
+    const uint16_t *name = server_name(server);
     struct share *share;
     struct share_info_502 *info;
-    char *strings;
+    uint16_t *strings;
     size_t count = 0, size = 0;
     pthread_mutex_lock(&lock);
     for (share = shares; share != NULL; share = share->next)
     {
-        if (wide_equal(share->server, server_name(server)))
+        if (wide_equal(share->server, name))
         {
             count++;
             size += sizeof(struct share_info_502) + (wide_length(share->netname) + wide_length(share->path) + 2) * sizeof(uint16_t);
@@ -352,17 +360,15 @@ int NetShareEnum(const uint16_t *server, int level, void **buffer, int maximum, 
     }
     /* One block, freed by NetApiBufferFree: the entries, then their strings. */
     info = calloc(1, size + 1);
-    strings = (char *)(info + count);
+    strings = (uint16_t *)(info + count);
     count = 0;
     for (share = shares; share != NULL; share = share->next)
     {
-        if (wide_equal(share->server, server_name(server)))
+        if (wide_equal(share->server, name))
         {
-            info[count].netname = wide_copy(share->netname, (uint16_t *)strings);
-            strings += (wide_length(share->netname) + 1) * sizeof(uint16_t);
-            info[count].path = wide_copy(share->path, (uint16_t *)strings);
-            strings += (wide_length(share->path) + 1) * sizeof(uint16_t);
-            info[count].remark = (uint16_t *)strings - 1;   /* the path's terminator: no remark */
+            info[count].netname = wide_put(&strings, share->netname);
+            info[count].path = wide_put(&strings, share->path);
+            info[count].remark = strings - 1;   /* the path's terminator: no remark */
             info[count].type = share->type;
             info[count].max_uses = -1;
             count++;
@@ -387,9 +393,9 @@ int NetShareAdd(const uint16_t *server, int level, const struct share_info_502 *
     else
     {
         *share = calloc(1, sizeof(struct share));
-        (*share)->server = wide_copy(server_name(server), NULL);
-        (*share)->netname = wide_copy(info->netname, NULL);
-        (*share)->path = wide_copy(info->path, NULL);
+        (*share)->server = wide_copy(server_name(server));
+        (*share)->netname = wide_copy(info->netname);
+        (*share)->path = wide_copy(info->path);
         (*share)->type = info->type;
     }
     pthread_mutex_unlock(&lock);

@@ -12,7 +12,7 @@ namespace Deployment.Tests
     /// </summary>
     public class DeploymentTaskTests
     {
-        const string Agent4Settings = @"SOFTWARE\GFI\EndpointSecurity4\AgentSettings";
+        const string Agent4Settings = RemoteInformationTests.Agent4Settings;
         List<string> events = new List<string>();
         StringWriter log = new StringWriter();
 

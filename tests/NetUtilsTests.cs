@@ -9,7 +9,7 @@ namespace Deployment.Tests
 {
     public class RemoteInformationTests
     {
-        const string Agent4Settings = @"SOFTWARE\GFI\EndpointSecurity4\AgentSettings";
+        internal const string Agent4Settings = @"SOFTWARE\GFI\EndpointSecurity4\AgentSettings";
         RemoteRegistry registry = new RemoteRegistry();
         RemoteInformation information = new RemoteInformation();
 
