@@ -70,7 +70,7 @@ namespace Deployment
                             AddDeployment(computer);
                             // Scanning stops once 30 tasks are waiting, so one refresh never
                             // queues more than this many.
-                            if (queueDeployments.Count == maxQueueDeployments)
+                            if (queueDeployments.Count >= maxQueueDeployments)
                             {
                                 break;
                             }

@@ -82,30 +82,13 @@ namespace Deployment
             String sqlDelete = "DELETE FROM `Binary` WHERE `Name` = ?";
             IntPtr viewHandle;
             IntPtr recordValues;
+            int rc;
 
-            // The old row is deleted first so the insert below cannot fail on a duplicate Name;
-            // deleting a name that is absent still succeeds.
-            int rc = MsiDatabaseOpenView(databaseHandle, sqlDelete, out viewHandle);
-
-            if (rc == 0)
+            // The new row is read from the file before the old row is deleted, since direct mode
+            // has no rollback: a file that is missing or unreadable leaves the old row in place.
+            recordValues = MsiCreateRecord(2);
+            try
             {
-                recordValues = CreateStringRecord(name);
-                rc = MsiViewExecute(viewHandle, recordValues);
-                MsiCloseHandle(recordValues);
-                if (rc != 0)
-                    throw new Win32Exception(rc);
-                MsiCloseHandle(viewHandle);
-            }
-            else
-            {
-                throw new Win32Exception(rc);
-            }
-
-            rc = MsiDatabaseOpenView(databaseHandle, sqlInsert, out viewHandle);
-                        
-            if(rc == 0)
-            {
-                recordValues = MsiCreateRecord(2);
                 rc = MsiRecordSetString(recordValues, 1, name);
                 if (rc != 0)
                     throw new Win32Exception(rc);
@@ -116,15 +99,41 @@ namespace Deployment
                 if (rc != 0)
                     throw new Win32Exception(rc);
 
-                rc = MsiViewExecute(viewHandle, recordValues);
-                if (rc != 0)
+                // The old row is deleted first so the insert below cannot fail on a duplicate Name;
+                // deleting a name that is absent still succeeds.
+                rc = MsiDatabaseOpenView(databaseHandle, sqlDelete, out viewHandle);
+
+                if (rc == 0)
+                {
+                    IntPtr nameValues = CreateStringRecord(name);
+                    rc = MsiViewExecute(viewHandle, nameValues);
+                    MsiCloseHandle(nameValues);
+                    MsiCloseHandle(viewHandle);
+                    if (rc != 0)
+                        throw new Win32Exception(rc);
+                }
+                else
+                {
                     throw new Win32Exception(rc);
-                MsiCloseHandle(recordValues);
-                MsiCloseHandle(viewHandle);
+                }
+
+                rc = MsiDatabaseOpenView(databaseHandle, sqlInsert, out viewHandle);
+                        
+                if(rc == 0)
+                {
+                    rc = MsiViewExecute(viewHandle, recordValues);
+                    MsiCloseHandle(viewHandle);
+                    if (rc != 0)
+                        throw new Win32Exception(rc);
+                }
+                else
+                {
+                    throw new Win32Exception(rc);
+                }
             }
-            else
+            finally
             {
-                throw new Win32Exception(rc);
+                MsiCloseHandle(recordValues);
             }
 
             // Only reached when both the delete and the insert succeeded; any earlier failure
@@ -159,9 +168,9 @@ namespace Deployment
                         recordValues = CreateStringRecord(value, property);
                         rc = MsiViewExecute(viewHandle, recordValues);
                         MsiCloseHandle(recordValues);
+                        MsiCloseHandle(viewHandle);
                         if (rc != 0)
                             throw new Win32Exception(rc);
-                        MsiCloseHandle(viewHandle);
                     }
                     else
                     {

@@ -3,8 +3,9 @@
  * msi hands on to libmsi, which edits the package file for real. advapi32, Netapi32 and Mpr are
  * a plain stand-in of the target computers, kept in memory for the process: a service table whose
  * services run nothing (a started one-shot service reports stopped), a share table per server, and
- * network connections that always succeed. Handles are small integers; errno stands for
- * SetLastError; ANSI strings arrive as UTF-8 and LPWStr ones as UTF-16. */
+ * network connections that always succeed. Handles are multiples of 2^32, pointers that don't fit
+ * in 32 bits as on 64-bit Windows; errno stands for SetLastError; ANSI strings arrive as UTF-8 and
+ * LPWStr ones as UTF-16. */
 #include <ctype.h>
 #include <errno.h>
 #include <pthread.h>
@@ -14,6 +15,7 @@
 #include <libmsi.h>
 
 #define MAX_HANDLES 1024
+#define HANDLE_STEP ((intptr_t)1 << 32)
 
 enum kind { FREE, MSI_OBJECT, SERVICE_MANAGER, SERVICE };
 
@@ -64,7 +66,7 @@ static intptr_t new_handle(enum kind kind, void *object)
         {
             handles[i].kind = kind;
             handles[i].object = object;
-            handle = i + 1;
+            handle = (i + 1) * HANDLE_STEP;
         }
     }
     pthread_mutex_unlock(&lock);
@@ -73,13 +75,14 @@ static intptr_t new_handle(enum kind kind, void *object)
 
 static void *get_handle(intptr_t handle, enum kind kind)
 {
-    return handle > 0 && handle <= MAX_HANDLES && handles[handle - 1].kind == kind ? handles[handle - 1].object : NULL;
+    intptr_t i = handle / HANDLE_STEP - 1;
+    return handle % HANDLE_STEP == 0 && i >= 0 && i < MAX_HANDLES && handles[i].kind == kind ? handles[i].object : NULL;
 }
 
 static void free_handle(intptr_t handle)
 {
     pthread_mutex_lock(&lock);
-    handles[handle - 1].kind = FREE;
+    handles[handle / HANDLE_STEP - 1].kind = FREE;
     pthread_mutex_unlock(&lock);
 }
 

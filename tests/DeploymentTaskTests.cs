@@ -116,9 +116,11 @@ namespace Deployment.Tests
             MsiUpdate msi = new MsiUpdate();
             msi.OpenDatabase(@"Agent\Agent.msi");
             msi.SetProperty("ProductName", "Renamed");
-            msi.SetProperty("COMPUTERID", "id-1");
             msi.InsertFile("Policy", "old.xml");
             msi.InsertFile("Policy", "new.xml");
+            // A file that can't be read leaves the old row, also once a later change is committed.
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => msi.InsertFile("Policy", "missing.xml"));
+            msi.SetProperty("COMPUTERID", "id-1");
             msi.CloseDatabase();
 
             string properties = Msiinfo("export", "Agent/Agent.msi", "Property");

@@ -77,10 +77,15 @@ namespace Deployment.Tests
         {
             Set(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "Identifier", "Intel64 Family 6 Model 158 Stepping 10");
             Set(RegistryPaths.WindowsUninstallKey + ProductGuids.EndPointSecurity4Agent, "DisplayName", "Agent");
+            Set(RegistryPaths.WindowsUninstallKey64 + ProductGuids.EndPointSecurity3Agent, "DisplayName", "Agent");
+            Set(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentVersion", "6.1");
             information.GatherInformation(registry);
             Assert.True(information.IsX64System);
-            // The OS here is newer than 5.2, so the registry is redirected and the plain keys are read.
+            // The computer's Windows is 5.2 or newer, so the registry is redirected and the plain keys are read.
             Assert.Equal(4, information.AgentVersion);
+            Set(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentVersion", "5.1");
+            information.GatherInformation(registry);
+            Assert.Equal(3, information.AgentVersion);
 
             Set(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "Identifier", "Intel64");
             Assert.Throws<RemoteInformationException>(() => information.GatherInformation(registry));

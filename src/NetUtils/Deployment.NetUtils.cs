@@ -174,7 +174,7 @@ namespace Deployment.NetUtils
             public readonly static int SizeOf = Marshal.SizeOf(typeof(SERVICE_STATUS)); 
         }
         
-        [DllImport("advapi32.dll")]
+        [DllImport("advapi32.dll", SetLastError = true)]
         static extern IntPtr OpenSCManager(string lpMachineName, string lpSCDB, int scParameter);
         [DllImport("Advapi32.dll", SetLastError = true)]
         static extern IntPtr CreateService(IntPtr SC_HANDLE, string lpSvcName, string lpDisplayName, int dwDesiredAccess, int dwServiceType, int dwStartType, int dwErrorControl, string lpPathName, string lpLoadOrderGroup, int lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
@@ -206,13 +206,13 @@ namespace Deployment.NetUtils
 
             IntPtr sc_handle = OpenSCManager(machine, null, (int)SCM_ACCESS.SC_MANAGER_CREATE_SERVICE);
 
-            if (sc_handle.ToInt32() != 0)
+            if (sc_handle != IntPtr.Zero)
             {
                 SERVICE_STATUS svc_status;
                 // The SCM access constant is passed as the service access mask here; a zero handle
                 // means the service could not be opened, and creation is then tried.
                 IntPtr schService = OpenService(sc_handle, svcName, (int)SCM_ACCESS.SC_MANAGER_ALL_ACCESS);
-                if (schService.ToInt32() != 0)
+                if (schService != IntPtr.Zero)
                 {
                     svc_status = new SERVICE_STATUS();
                     bool result = QueryServiceStatus(schService, ref svc_status);
@@ -226,8 +226,9 @@ namespace Deployment.NetUtils
                     }
                     else
                     {
-                        // Close the manager handle before throwing, since nothing else releases it
+                        // Close both handles before throwing, since nothing else releases them
                         // on this path.
+                        CloseServiceHandle(schService);
                         CloseServiceHandle(sc_handle);
                         throw new ServiceException("Service already exists");
                     }
@@ -239,7 +240,7 @@ namespace Deployment.NetUtils
                 IntPtr sv_handle = CreateService(sc_handle, svcName, svcDispName, (int)SERVICE_ACCESS.SERVICE_ALL_ACCESS, (int)(SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS), (int)SERVICE_START.SERVICE_AUTO_START, 1, svcPath, null, 0, null, null, null);
 
 
-                if (sv_handle.ToInt32() == 0)
+                if (sv_handle == IntPtr.Zero)
                 {
                     CloseServiceHandle(sc_handle);
                     // Read the last error right after the failed native call, before other calls
@@ -277,20 +278,22 @@ namespace Deployment.NetUtils
 
             try
             {
-                ServiceController sc = new ServiceController(svcName, machine);
-
-                // Calling Start on a StopPending service can fail while the stop is still in
-                // progress; that failure reaches the caller wrapped in ServiceException.
-                if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
+                using (ServiceController sc = new ServiceController(svcName, machine))
                 {
-                    sc.Start();
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                    // A StopPending service is started once its stop has ended, since Start is
+                    // rejected while the stop is still in progress.
+                    if (sc.Status == ServiceControllerStatus.Stopped || sc.Status == ServiceControllerStatus.StopPending)
+                    {
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                        sc.Start();
+                        sc.WaitForStatus(ServiceControllerStatus.Running);
 
-                }
-                else if (sc.Status == ServiceControllerStatus.Paused || sc.Status == ServiceControllerStatus.PausePending)
-                {
-                    sc.Continue();
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                    }
+                    else if (sc.Status == ServiceControllerStatus.Paused || sc.Status == ServiceControllerStatus.PausePending)
+                    {
+                        sc.Continue();
+                        sc.WaitForStatus(ServiceControllerStatus.Running);
+                    }
                 }
             }
             catch (Exception e)
@@ -313,12 +316,13 @@ namespace Deployment.NetUtils
             try
             {
 
-                ServiceController sc = new ServiceController(svcName, machine);
-
-                if (sc.Status == ServiceControllerStatus.Running)
+                using (ServiceController sc = new ServiceController(svcName, machine))
                 {
-                    sc.Stop();
+                    if (sc.Status == ServiceControllerStatus.Running)
+                    {
+                        sc.Stop();
 
+                    }
                 }
             }
             catch (Exception e)
@@ -349,8 +353,12 @@ namespace Deployment.NetUtils
                 }
 
                  // Reading ServiceHandle opens the service, and for an unknown name that open is
-                 // what throws.
-                 result=!sc.ServiceHandle.IsInvalid;
+                 // what throws; the handle it opens and the controller are closed again.
+                 using (sc)
+                 using (SafeHandle handle = sc.ServiceHandle)
+                 {
+                     result=!handle.IsInvalid;
+                 }
             }
             catch (InvalidOperationException e)
             {
@@ -390,10 +398,10 @@ namespace Deployment.NetUtils
                 // get access to controller manager
                 IntPtr sc_handle = OpenSCManager(machine, null, (int)SCM_ACCESS.SC_MANAGER_CREATE_SERVICE);
 
-                if (sc_handle.ToInt32() != 0)
+                if (sc_handle != IntPtr.Zero)
                 {
                     IntPtr schService = OpenService(sc_handle, svcName, (int)SCM_ACCESS.SC_MANAGER_ALL_ACCESS);
-                    if (schService.ToInt32() != 0)
+                    if (schService != IntPtr.Zero)
                     {
 
                         SERVICE_STATUS svc_status = new SERVICE_STATUS();

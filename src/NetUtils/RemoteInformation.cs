@@ -205,33 +205,41 @@ namespace Deployment.NetUtils
             key = registry.OpenSubKey(RegistryPaths.WindowsProcessorVersionKey);
            
             if (key != null)
-            {                
-                string processorVersion = (string)key.GetValue(RegistryPaths.ProcessorVersion, ""); ;
-                GFILog.LogInfo("Processor identifier {0}", processorVersion);
-
-                // The identifier is expected to contain a space; with none, pos is -1 and
-                // Substring throws, which ends GatherInformation.
-                int pos = processorVersion.IndexOf(' ');
-
-                // Only the first word of the identifier is searched for "64".
-                isX64 = !(processorVersion.Substring(0,pos).IndexOf("64") == -1);
-
-                // the beginning of processorVersion will be an information about processor Bits( 32 or 64)
-                isRedirectionRequired = isX64;
-                GFILog.LogInfo("Processor is64 {0}", isRedirectionRequired);
-
-                if (isRedirectionRequired)
+            {
+                try
                 {
-                    GFILog.LogInfo("Current OS {0}.{1}", System.Environment.OSVersion.Version.Major, System.Environment.OSVersion.Version.Minor);
-                    // We have a 64 bit system
-                    // so we need to see if registry redirection is enabled
-                    if (System.Environment.OSVersion.Version.Major * 10 + System.Environment.OSVersion.Version.Minor >= 52)
+                    string processorVersion = (string)key.GetValue(RegistryPaths.ProcessorVersion, ""); ;
+                    GFILog.LogInfo("Processor identifier {0}", processorVersion);
+
+                    // The identifier is expected to contain a space; with none, pos is -1 and
+                    // Substring throws, which ends GatherInformation.
+                    int pos = processorVersion.IndexOf(' ');
+
+                    // Only the first word of the identifier is searched for "64".
+                    isX64 = !(processorVersion.Substring(0,pos).IndexOf("64") == -1);
+
+                    // the beginning of processorVersion will be an information about processor Bits( 32 or 64)
+                    isRedirectionRequired = isX64;
+                    GFILog.LogInfo("Processor is64 {0}", isRedirectionRequired);
+
+                    if (isRedirectionRequired)
                     {
-                        GFILog.LogInfo("Registry redirection is enabled");
-                        isRedirectionRequired = false;
+                        // The computer's own Windows version, as its registry reports it.
+                        Version osVersion = new Version(windowsVersion);
+                        GFILog.LogInfo("Current OS {0}.{1}", osVersion.Major, osVersion.Minor);
+                        // We have a 64 bit system
+                        // so we need to see if registry redirection is enabled
+                        if (osVersion.Major * 10 + osVersion.Minor >= 52)
+                        {
+                            GFILog.LogInfo("Registry redirection is enabled");
+                            isRedirectionRequired = false;
+                        }
                     }
                 }
-                key.Close();
+                finally
+                {
+                    key.Close();
+                }
                 
             }
           
