@@ -16,7 +16,7 @@ namespace Deployment
         static extern int MsiOpenDatabase(String databasePath, MsiDbOpen dbOpen, out IntPtr phDatabase);
 
         [DllImport("msi.dll")]
-        static extern int MsiCloseHandle(IntPtr phDatabase);
+        static extern int MsiCloseHandle(IntPtr hAny);
 
         [DllImport("msi.dll")]
         static extern int MsiDatabaseOpenView(IntPtr phDatabase, String query, out IntPtr phView);

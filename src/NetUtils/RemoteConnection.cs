@@ -168,10 +168,10 @@ namespace Deployment.NetUtils
             }
 
             // Now check the IP Addresses
-            IPHostEntry strHostName = Dns.GetHostEntry(System.Environment.MachineName);
-            foreach (IPAddress strIP in strHostName.AddressList)
+            IPHostEntry hostEntry = Dns.GetHostEntry(System.Environment.MachineName);
+            foreach (IPAddress address in hostEntry.AddressList)
             {
-                if (string.Compare(strIP.ToString(), machineName) == 0)
+                if (string.Compare(address.ToString(), machineName) == 0)
                 {
                     return true;
                 }

@@ -249,26 +249,26 @@ namespace Deployment.NetUtils
         private void LoadESECInformation(RemoteRegistry registry)
         {
             string uninstallationBase = "";
-            string uninstallationBase64 = "";
+            string installerProductsBase = "";
 
             //Solution - select redirectred part of registry and try to find the agent installation
             if (isRedirectionRequired)
             {
                 uninstallationBase = RegistryPaths.WindowsUninstallKey64;
-                uninstallationBase64 = RegistryPaths.WindowsInstallerKey64;
+                installerProductsBase = RegistryPaths.WindowsInstallerKey64;
 
             }
 
             else
             {
                 uninstallationBase = RegistryPaths.WindowsUninstallKey;
-                uninstallationBase64 = RegistryPaths.WindowsInstallerKey;
+                installerProductsBase = RegistryPaths.WindowsInstallerKey;
             }
 
             // These product-ID checks only log; they do not affect the result.
-            if (registry.KeyExists(uninstallationBase64 + ProductGuids.EndPointSecurity4AgentProductId))
+            if (registry.KeyExists(installerProductsBase + ProductGuids.EndPointSecurity4AgentProductId))
                 GFILog.LogInfo("The ESEC4 Product ID key was found in the registry");
-            else if (registry.KeyExists(uninstallationBase64 + ProductGuids.EndPointSecurity3AgentProductId))
+            else if (registry.KeyExists(installerProductsBase + ProductGuids.EndPointSecurity3AgentProductId))
                     GFILog.LogInfo("The ESEC3 Product ID key was found in the registry");
 
             

@@ -183,7 +183,7 @@ namespace Deployment.NetUtils
         [DllImport("advapi32.dll", SetLastError = true)]
         static extern int StartService(IntPtr SVHANDLE, int dwNumServiceArgs, string lpServiceArgVectors);
         [DllImport("advapi32.dll", SetLastError = true)]
-        static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwNumServiceArgs);
+        static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwDesiredAccess);
         [DllImport("advapi32.dll")]
         static extern int DeleteService(IntPtr SVHANDLE);
 
@@ -192,7 +192,7 @@ namespace Deployment.NetUtils
         /// the return before reading dwCurrentState.
         /// </summary>
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        public static extern bool QueryServiceStatus(IntPtr hService, ref SERVICE_STATUS dwServiceStatus);
+        public static extern bool QueryServiceStatus(IntPtr hService, ref SERVICE_STATUS lpServiceStatus);
         #endregion
 
         /// <summary>
