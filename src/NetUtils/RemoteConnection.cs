@@ -134,7 +134,7 @@ namespace Deployment.NetUtils
                 // Without force the cancel fails while files are still open. It is retried once
                 // after a second, and if it still fails, only a warning is logged.
                 int rc = WNetCancelConnection(computer, false);
-                if (rc == 2401)   // ERROR_OPEN_FILES
+                if (rc == (int)ErrorCodes.ERROR_OPEN_FILES)
                 {
                     GFILog.LogInfo("Wait for the handles to close...");
                     Thread.Sleep(1000);
