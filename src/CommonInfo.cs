@@ -51,10 +51,10 @@ namespace Deployment
             currentBuild = 0;
 
             Int32.TryParse((string)brand.GetProperty("ProductMajorVer"), out currentVersion);
-            Int32.TryParse((string)ini.GetProperty("Build"), out currentBuild);
+            Int32.TryParse(ini.GetProperty("Build"), out currentBuild);
 
             rebootMessage = cmessages.GetText("RebootMessage");
-            rebootAfterInstall = cmessages.GetProperty("RebootMessage", "show") == "1" ? true : false;
+            rebootAfterInstall = cmessages.GetProperty("RebootMessage", "show") == "1";
         }
 
         #region Public properties
@@ -104,7 +104,7 @@ namespace Deployment
                 try
                 {
                     CustomMessages cmessages = new CustomMessages();
-                    rebootAfterInstall = cmessages.GetProperty("RebootMessage", "show") == "1" ? true : false;
+                    rebootAfterInstall = cmessages.GetProperty("RebootMessage", "show") == "1";
                     rebootMessage = cmessages.GetText("RebootMessage");
                 }
                 catch (Exception ex)

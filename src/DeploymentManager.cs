@@ -64,7 +64,7 @@ namespace Deployment
                     
                     if (computer.ScheduleDeployment != 0)
                     {
-                        DateTime scheduledTime = DateTime.FromOADate((double)computer.ScheduleDeployment);
+                        DateTime scheduledTime = DateTime.FromOADate(computer.ScheduleDeployment);
                         if (computer.PendingDeployment && scheduledTime <= DateTime.Now)
                         {
                             AddDeployment(computer);

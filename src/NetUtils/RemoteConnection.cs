@@ -97,8 +97,7 @@ namespace Deployment.NetUtils
             // The remote name must be in the \\name form; for example "PC1" becomes "\\PC1".
             this.computer = computer.StartsWith("\\\\") ? computer : "\\\\" + computer;
 
-            NETRESOURCE resources;
-            resources = new NETRESOURCE();
+            NETRESOURCE resources = new NETRESOURCE();
             resources.dwType = ResourceType.RESOURCETYPE_ANY;
             resources.lpRemoteName = this.computer;
 

@@ -189,9 +189,7 @@ namespace Deployment.NetUtils
         private void LoadWindowsInformation(RemoteRegistry registry)
         {
 
-            RegistryKey key;
-
-            key = registry.OpenSubKey(RegistryPaths.WindowsCurrentVersionKey);
+            RegistryKey key = registry.OpenSubKey(RegistryPaths.WindowsCurrentVersionKey);
             if (key != null)
             {
                 // get windows parameters
@@ -208,7 +206,7 @@ namespace Deployment.NetUtils
             {
                 try
                 {
-                    string processorVersion = (string)key.GetValue(RegistryPaths.ProcessorVersion, ""); ;
+                    string processorVersion = (string)key.GetValue(RegistryPaths.ProcessorVersion, "");
                     GFILog.LogInfo("Processor identifier {0}", processorVersion);
 
                     // The identifier is expected to contain a space; with none, pos is -1 and
@@ -216,7 +214,7 @@ namespace Deployment.NetUtils
                     int pos = processorVersion.IndexOf(' ');
 
                     // Only the first word of the identifier is searched for "64".
-                    isX64 = !(processorVersion.Substring(0,pos).IndexOf("64") == -1);
+                    isX64 = processorVersion.Substring(0,pos).IndexOf("64") != -1;
 
                     // the beginning of processorVersion will be an information about processor Bits( 32 or 64)
                     isRedirectionRequired = isX64;
@@ -364,9 +362,7 @@ namespace Deployment.NetUtils
         /// </summary>
         private DateTime ConvertToDateTime(int unixTime)
         {
-            DateTime dt = new DateTime(1970, 1, 1);
-            dt = dt.AddSeconds(unixTime);
-            return dt;
+            return new DateTime(1970, 1, 1).AddSeconds(unixTime);
         }
 
         /// <summary>

@@ -237,7 +237,7 @@ namespace Deployment.NetUtils
 
                 // The literal 1 is the error-control value; no load order group, dependencies or
                 // account are given, so the service name and password arguments stay null.
-                IntPtr sv_handle = CreateService(sc_handle, svcName, svcDispName, (int)SERVICE_ACCESS.SERVICE_ALL_ACCESS, (int)(SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS), (int)SERVICE_START.SERVICE_AUTO_START, 1, svcPath, null, 0, null, null, null);
+                IntPtr sv_handle = CreateService(sc_handle, svcName, svcDispName, (int)SERVICE_ACCESS.SERVICE_ALL_ACCESS, (int)SERVICE_TYPE.SERVICE_WIN32_OWN_PROCESS, (int)SERVICE_START.SERVICE_AUTO_START, 1, svcPath, null, 0, null, null, null);
 
 
                 if (sv_handle == IntPtr.Zero)

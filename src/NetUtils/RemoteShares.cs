@@ -95,8 +95,7 @@ namespace Deployment.NetUtils
 
         public static void AddShare(string server, string shareName, string sharePath)
         {
-            SHARE_INFO_502 shi;
-            shi = new SHARE_INFO_502();
+            SHARE_INFO_502 shi = new SHARE_INFO_502();
 
             shi.shi502_netname = shareName;
             shi.shi502_type = SHARE_TYPE.STYPE_DISKTREE;
